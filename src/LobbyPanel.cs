@@ -394,6 +394,17 @@ namespace EvreVan.REPO.MultiplayerPlus
         private void OnDestroy() { RestoreHover(); }
     }
 
+    internal static class PlayerLimitInput
+    {
+        /// <summary>
+        /// Accepts a whole number from 1 through 10, surrounding spaces allowed.
+        /// </summary>
+        internal static bool TryParse(string value, out int max)
+        {
+            return int.TryParse((value ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out max) && max >= 1 && max <= 10;
+        }
+    }
+
     internal sealed class LobbySettings
     {
         /// <summary>
