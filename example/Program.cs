@@ -70,6 +70,6 @@ static void Print()
     var room = PhotonNetwork.CurrentRoom;
     Console.WriteLine(room == null ? "room: none" : "room: open " + room.IsOpen + ", max players " + room.MaxPlayers + ", players " + room.PlayerCount +
         " | Steam lobby joinable " + SteamLobbyManager.instance.Lobby.IsJoinable);
-    foreach (var plugin in DependencyPlugins.All.Select(type => Chainloader.PluginInfos[type.GetCustomAttributes(typeof(BepInPlugin), false).Cast<BepInPlugin>().First().GUID].Instance))
+    foreach (BaseUnityPlugin plugin in Chainloader.PluginInfos.Values.Select(info => info.Instance).Where(plugin => !(plugin is Plugin)))
         Console.WriteLine(plugin.GetType().Name + ": " + string.Join(", ", plugin.Config.Select(pair => pair.Key.Section + "/" + pair.Key.Key + " = " + pair.Value.BoxedValue)));
 }
