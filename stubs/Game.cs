@@ -150,8 +150,8 @@ public static class Game
 
     public static void Quit()
     {
+        Leave();
         UnityEngine.Object.Destroy(_root);
-        PhotonNetwork.CurrentRoom = null; PhotonNetwork.IsMasterClient = false;
         Pointer = null;
     }
 
