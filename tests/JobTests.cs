@@ -38,10 +38,12 @@ public sealed class JobTests : IDisposable
         Game.OpenLobbyPage();
     }
 
-    private static object Setting(string guid, string section, string key)
+    private static ConfigEntryBase Entry(string guid, string section, string key)
     {
-        return Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)].BoxedValue;
+        return Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
     }
+
+    private static object Setting(string guid, string section, string key) { return Entry(guid, section, key).BoxedValue; }
 
     private static string[] Values()
     {
@@ -208,7 +210,7 @@ public sealed class JobTests : IDisposable
         Start();
         Game.Host(1);
         Game.Click("MaxPlayers"); Game.Type("4");
-        Chainloader.PluginInfos[Players].Instance.Config[new ConfigDefinition("常规", "公开房人数上限")].BoxedValue = 8;
+        Entry(Players, "常规", "公开房人数上限").BoxedValue = 8;
         PhotonNetwork.CurrentRoom.PlayerCount = 6;
         PlayerLoop.Frame(0.3f);
         Assert.Equal(8, Setting(Players, "常规", "公开房人数上限"));
