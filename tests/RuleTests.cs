@@ -3,7 +3,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using Xunit;
 
-// The rules the jobs rest on: what a name, a player limit and a peer's payload may be, and who may apply.
+// The rules the plug-in rests on: what a name, a player limit and a peer's payload may be, and who may apply.
 public sealed class RuleTests
 {
     [Theory]

@@ -15,15 +15,15 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// One test a job of ../shared/JOBS.md, each through the loader, the game and a user's clicks.
-public sealed class JobTests : IDisposable
+// One test for each thing the plug-in does, each through the loader, the game and a user's clicks.
+public sealed class PluginTests : IDisposable
 {
     private const string Players = DependencySettings.MorePlayersGuid, LateJoin = DependencySettings.LateJoinGuid;
     private const string Sharing = DependencySettings.SharedGuid, Compatibility = DependencySettings.CompatibilityGuid;
     private readonly string _config = Directory.CreateTempSubdirectory("multiplayerplus-tests").FullName;
     private GameObject _loader;
 
-    public JobTests() { Paths.ConfigPath = _config; Game.Boot(); }
+    public PluginTests() { Paths.ConfigPath = _config; Game.Boot(); }
 
     public void Dispose()
     {
